@@ -19,6 +19,19 @@ namespace Ixtelin.Daltevia
         private RzDetectMgr             _detMgr;
         private static readonly ILogger _logger = new Log4netLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
+        public DeviceMgr()
+        {
+            this._detMgr = new RzDetectMgr();
+            this._detMgr.OnDetectEventManaged += _detMgr_OnDetectEventManaged;
+        }
+
+        public void RegisterPlugNotification(OnDeviceChangedDelegate del)
+        {
+            this._callback += del;
+
+            _logger.Debug("{0}: Device Manager client subscribed", MethodBase.GetCurrentMethod().Name);
+        }
+
         public void UnregisterPlugNotification(OnDeviceChangedDelegate del)
         {
             // Removing a delegate that was never added leaves the list unchanged and throws

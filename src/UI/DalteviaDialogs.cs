@@ -8,9 +8,6 @@ using Ixtelin.Daltevia.Common;
 using Ixtelin.Daltevia.Configurator;
 using Ixtelin.Daltevia.Settings;
 using Ixtelin.Daltevia.UI.Properties;
-using Ixtelin.Daltevia.WPF.ViewModel.Panes.Header;
-using Ixtelin.Daltevia.WPF.ViewModel.Panes.Home;
-using Ixtelin.Loc;
 using Ixtelin.Storage;
 
 

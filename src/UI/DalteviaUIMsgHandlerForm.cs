@@ -16,12 +16,19 @@ namespace Ixtelin.Daltevia.UI
         /// </summary>
         private const int WM_USER_SHOWEMILYUI = 1040;
         private const int WM_USER_LOGOUT = 1041;
-        private const int WM_USER_SHUTDOWN_DALTEVIA = 1042;
+        public const int WM_USER_SHUTDOWN_DALTEVIA = 1042;
         private const int WM_USER_NETWORK_STATUS = 1043;
         private const int WM_USER_LAUNCH_UPDATER = 1044;
         private const int WM_USER_DEVICE_CHANGE = 1045;
-        private const int WM_USER_UPDATE_LANGUAGE = 1046;
+        public const int WM_USER_UPDATE_LANGUAGE = 1046;
         private const int WM_USER_INSTALL_DEVICE = 1047;
+
+        // The names App posts, aliases of the messages whose handlers do that work.
+        public const int WM_USER_OPEN_DALTEVIA = WM_USER_SHOWEMILYUI;
+        public const int WM_USER_LOGIN = WM_USER_LOGOUT;
+        public const int WM_USER_UPDATE_CHECK = WM_USER_LAUNCH_UPDATER;
+        public const int WM_USER_PROCESS_PLUG = WM_USER_DEVICE_CHANGE;
+        public const int WM_USER_UPD_CHECK_MANUAL = 1;
 
         private static readonly ILogger _logger = new Log4netLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         private App _thisApp = null;
@@ -50,7 +57,7 @@ namespace Ixtelin.Daltevia.UI
             {
                 case WM_USER_SHOWEMILYUI:
                     _logger.Debug("MsgHndlr::WM_USER_SHOWEMILYUI");
-                    _thisApp.OpenDalteviaUI(_thisApp.ni);
+                    _thisApp.OpenDalteviaUI(_thisApp.ni, System.EventArgs.Empty);
                     break;
                 case WM_USER_LOGOUT:
                     _logger.Debug("MsgHndlr::WM_USER_LOGOUT");
