@@ -1,0 +1,102 @@
+// Stand-in for the work list that the update client leaves for the updater (another program). It
+// is kept in ProductUpdates/WorkList.xml of the project folder, so it survives a restart; the list
+// of the run before is kept in ProductUpdates/WorkList.previous.xml.
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Ixtelin.Daltevia.Common;
+using Ixtelin.Storage;
+
+namespace Ixtelin.UpdateClient
+{
+    public class UpdaterWorkList
+    {
+        private static readonly object _lock = new object();
+
+        /// <summary>
+        /// The packages still waiting for the updater.
+        /// </summary>
+        public RzUpdateList Packages { get; private set; }
+
+        private UpdaterWorkList(RzUpdateList packages)
+        {
+            Packages = packages;
+        }
+
+        private static string CurrentPath
+        {
+            get { return Path.Combine(Singleton<MainStorage>.Instance.ProjectSubFolder("ProductUpdates"), "WorkList.xml"); }
+        }
+
+        private static string PreviousPath
+        {
+            get { return Path.Combine(Singleton<MainStorage>.Instance.ProjectSubFolder("ProductUpdates"), "WorkList.previous.xml"); }
+        }
+
+        /// <summary>
+        /// The work list of the last update run, null when there has been none.
+        /// </summary>
+        public static UpdaterWorkList Current
+        {
+            get
+            {
+                lock (_lock)
+                {
+                    if (!File.Exists(CurrentPath))
+                    {
+                        return null;
+                    }
+                    RzUpdateList packages = new RzUpdateList();
+                    packages.AddRange(XDocument.Load(CurrentPath).Root.Elements("Package").Select(RzUpdatePackage.FromXml));
+                    return new UpdaterWorkList(packages);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Starts a run: the current list becomes the previous one and packages the current one.
+        /// </summary>
+        internal static void Save(RzUpdateList packages)
+        {
+            lock (_lock)
+            {
+                if (File.Exists(CurrentPath))
+                {
+                    File.Copy(CurrentPath, PreviousPath, true);
+                }
+                write(packages);
+            }
+        }
+
+        /// <summary>
+        /// Drops the packages the updater has not installed yet; the run itself stays recorded.
+        /// </summary>
+        public static void DiscardPendingUpdates()
+        {
+            lock (_lock)
+            {
+                if (File.Exists(CurrentPath))
+                {
+                    write(new RzUpdateList());
+                }
+            }
+        }
+
+        /// <summary>
+        /// Forgets the current and the previous run, so Current is null again.
+        /// </summary>
+        public static void ResetCurrentAndPrevious()
+        {
+            lock (_lock)
+            {
+                File.Delete(CurrentPath);
+                File.Delete(PreviousPath);
+            }
+        }
+
+        private static void write(RzUpdateList packages)
+        {
+            new XElement("UpdaterWorkList", packages.Select(p => p.ToXml())).Save(CurrentPath);
+        }
+    }
+}
