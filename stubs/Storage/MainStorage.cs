@@ -324,23 +324,9 @@ namespace Ixtelin.Storage
         /// </summary>
         public void RegisterPlugin(List<RzDevice> devices)
         {
-            IxtelinUser user = CurrentUser;
-            if (null == user)
+            if (!changeAccountDevices(devices, true))
             {
                 return;
-            }
-            lock (_lock)
-            {
-                List<string> kept = readAccountDevices(user);
-                foreach (RzDevice device in devices)
-                {
-                    string line = deviceLine(device);
-                    if (!kept.Contains(line))
-                    {
-                        kept.Add(line);
-                    }
-                }
-                File.WriteAllLines(accountDevicesPath(user), kept);
             }
             foreach (RzDevice device in devices)
             {
@@ -357,31 +343,36 @@ namespace Ixtelin.Storage
         /// </summary>
         public void RegisterUnPlug(List<RzDevice> devices)
         {
+            changeAccountDevices(devices, false);
+        }
+
+        /// <summary>
+        /// Adds the devices to, or removes them from, the signed-in user's device list
+        /// (PluggedDevices.txt); false when nobody is signed in.
+        /// </summary>
+        private bool changeAccountDevices(List<RzDevice> devices, bool plugged)
+        {
             IxtelinUser user = CurrentUser;
             if (null == user)
             {
-                return;
+                return false;
             }
             lock (_lock)
             {
-                List<string> kept = readAccountDevices(user);
+                string path = Path.Combine(AccountFolder(user), "PluggedDevices.txt");
+                List<string> kept = File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
                 foreach (RzDevice device in devices)
                 {
-                    kept.Remove(deviceLine(device));
+                    string line = deviceLine(device);
+                    kept.Remove(line);
+                    if (plugged)
+                    {
+                        kept.Add(line);
+                    }
                 }
-                File.WriteAllLines(accountDevicesPath(user), kept);
+                File.WriteAllLines(path, kept);
             }
-        }
-
-        private string accountDevicesPath(IxtelinUser user)
-        {
-            return Path.Combine(AccountFolder(user), "PluggedDevices.txt");
-        }
-
-        private List<string> readAccountDevices(IxtelinUser user)
-        {
-            string path = accountDevicesPath(user);
-            return File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
+            return true;
         }
 
         /// <summary>
