@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -8,10 +9,13 @@ using Xunit;
 
 namespace Synapse.Tests
 {
+    /// <summary>
+    /// The device manager over DeviceMgr and the detection stand-in, which watches the tests' own
+    /// attached-devices file.
+    /// </summary>
     public class DeviceManagerTests : IDisposable
     {
-        private readonly string _devicesFile = Path.Combine(Path.GetTempPath(), "synapse-devices-" + Guid.NewGuid().ToString("N") + ".txt");
-        private readonly List<DeviceChangeEventArgs> _events = new List<DeviceChangeEventArgs>();
+        private readonly string _devicesFile = TestFolder.Path("devices-" + Guid.NewGuid().ToString("N") + ".txt");
 
         public DeviceManagerTests()
         {
@@ -22,44 +26,50 @@ namespace Synapse.Tests
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("SYNAPSE_DEVICES_FILE", null);
-            File.Delete(_devicesFile);
         }
 
-        private void record(object sender, DeviceChangeEventArgs e)
+        private static List<DeviceChangeEventArgs> recorded(RzDeviceManager manager)
         {
-            lock (_events)
+            var events = new List<DeviceChangeEventArgs>();
+            manager.DeviceChange += (s, e) =>
             {
-                _events.Add(e);
-            }
+                lock (events)
+                {
+                    events.Add(e);
+                }
+            };
+            return events;
         }
 
-        private List<DeviceChangeEventArgs> eventsAfterChange(string devices)
+        /// <summary>
+        /// Rewrites the devices file and waits until the events hold count entries, then a little
+        /// longer for any that should not come.
+        /// </summary>
+        private void changeDevices(string devices, List<DeviceChangeEventArgs> events, int count)
         {
-            lock (_events)
-            {
-                _events.Clear();
-            }
             File.WriteAllText(_devicesFile, devices);
-            Thread.Sleep(1500);
-            lock (_events)
+            var clock = Stopwatch.StartNew();
+            while (events.Count < count && clock.Elapsed < TimeSpan.FromSeconds(10))
             {
-                return _events.ToList();
+                Thread.Sleep(50);
             }
+            Thread.Sleep(500);
         }
 
         [Fact]
-        public void EnumerateReportsAttachedDevicesAndUnplugReportsTheOneThatLeft()
+        public void EnumerateReportsAttachedDevicesAndAnUnplugReportsTheOneThatLeft()
         {
             using (var manager = new RzDeviceManager())
             {
-                manager.DeviceChange += record;
+                var events = recorded(manager);
                 manager.Enumerate();
 
                 Assert.Equal(new[] { 0x203u, 0x204u }, manager.ActiveDevices.Select(d => d.PID));
-                Assert.All(_events, e => Assert.Equal(DeviceChangeType.Plugin, e.ChangeType));
-                Assert.Equal(new[] { "153a/203/11", "153a/204/22" }, _events.Select(e => string.Format("{0:x}/{1:x}/{2:x}", e.Device.VID, e.Device.PID, e.Device.Handle)));
+                Assert.All(events, e => Assert.Equal(DeviceChangeType.Plugin, e.ChangeType));
+                Assert.Equal(new[] { "153a/203/11", "153a/204/22" }, events.Select(e => string.Format("{0:x}/{1:x}/{2:x}", e.Device.VID, e.Device.PID, e.Device.Handle)));
 
-                var events = eventsAfterChange("153a 0203 11\n");
+                events.Clear();
+                changeDevices("153a 0203 11\n", events, 1);
 
                 var unplug = Assert.Single(events);
                 Assert.Equal(DeviceChangeType.Unplugin, unplug.ChangeType);
@@ -72,13 +82,20 @@ namespace Synapse.Tests
         [Fact]
         public void DisposedManagerHearsNothing()
         {
-            var manager = new RzDeviceManager();
-            manager.DeviceChange += record;
-            manager.Enumerate();
-            manager.Dispose();
+            var disposed = new RzDeviceManager();
+            var disposedEvents = recorded(disposed);
+            disposed.Enumerate();
+            disposed.Dispose();
+            using (var live = new RzDeviceManager())
+            {
+                var liveEvents = recorded(live);
 
-            Assert.Empty(eventsAfterChange("153a 0205 33\n"));
-            Assert.Equal(2, manager.ActiveDevices.Count);
+                changeDevices("153a 0205 33\n", liveEvents, 3);
+
+                Assert.Equal(3, liveEvents.Count);
+                Assert.Equal(2, disposedEvents.Count);
+                Assert.Equal(2, disposed.ActiveDevices.Count);
+            }
         }
     }
 }
