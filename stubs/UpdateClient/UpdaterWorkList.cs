@@ -13,14 +13,8 @@ namespace Ixtelin.UpdateClient
     {
         private static readonly object _lock = new object();
 
-        /// <summary>
-        /// The packages still waiting for the updater.
-        /// </summary>
-        public RzUpdateList Packages { get; private set; }
-
-        private UpdaterWorkList(RzUpdateList packages)
+        private UpdaterWorkList()
         {
-            Packages = packages;
         }
 
         private static string CurrentPath
@@ -42,13 +36,7 @@ namespace Ixtelin.UpdateClient
             {
                 lock (_lock)
                 {
-                    if (!File.Exists(CurrentPath))
-                    {
-                        return null;
-                    }
-                    RzUpdateList packages = new RzUpdateList();
-                    packages.AddRange(XDocument.Load(CurrentPath).Root.Elements("Package").Select(RzUpdatePackage.FromXml));
-                    return new UpdaterWorkList(packages);
+                    return File.Exists(CurrentPath) ? new UpdaterWorkList() : null;
                 }
             }
         }
