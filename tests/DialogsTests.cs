@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Windows.Forms;
 using Ixtelin.Daltevia.Common;
 using Ixtelin.Daltevia.UI;
@@ -8,7 +10,8 @@ using Xunit;
 namespace Synapse.Tests
 {
     /// <summary>
-    /// The login and settings dialogs as the program opens them, answered as a user would.
+    /// The login and settings dialogs as the program opens them, answered as a user would, and
+    /// the signed-in user's profile push at shutdown.
     /// </summary>
     public class DialogsTests
     {
@@ -73,6 +76,43 @@ namespace Synapse.Tests
             Assert.True(stayedOpen);
             Assert.False(result);
             Assert.Null(_storage.CurrentUser);
+        }
+
+        /// <summary>
+        /// As App's shutdown: finishUploading, then the storage shuts down.
+        /// </summary>
+        private void shutdown()
+        {
+            if (AsyncUploadCompletedStatus.Success == _storage.IsAsyncUploadCompleted())
+            {
+                _storage.PushUserProfilesAsync();
+            }
+            _storage.Shutdown();
+        }
+
+        [Fact]
+        public void ShutdownPushesTheSignedInUsersProfilesToTheCloud()
+        {
+            string cloud = TestFolder.Path("cloud-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("SYNAPSE_CLOUD_FOLDER", cloud);
+            string profiles = Path.Combine(_storage.ProjectSubFolder("Accounts"), "dora", "Devices");
+            Directory.CreateDirectory(profiles);
+            File.WriteAllText(Path.Combine(profiles, "Tarn.xml"), "<Profile />");
+
+            shutdown();
+            bool pushedForNobody = Directory.Exists(cloud);
+            Assert.True(_storage.Login("dora", ""));
+            shutdown();
+            bool conflict = false;
+            var syncer = new DataSyncer();
+            syncer.DataSyncConflict += s => { conflict = true; return DataSyncAction.NoSyncNeeded; };
+            List<DataSyncItemResult> results;
+            syncer.CloudSync(new[] { "Devices" }, out results);
+            Environment.SetEnvironmentVariable("SYNAPSE_CLOUD_FOLDER", null);
+
+            Assert.False(pushedForNobody);
+            Assert.True(File.Exists(Path.Combine(cloud, "dora", "Devices", "Tarn.xml")));
+            Assert.False(conflict);
         }
 
         [Fact]

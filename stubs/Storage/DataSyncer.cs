@@ -80,7 +80,7 @@ namespace Ixtelin.Storage
             }
 
             string localFolder = Singleton<MainStorage>.Instance.AccountFolder(user);
-            string serverFolder = Path.Combine(CloudFolder, MainStorage.FolderName(user.UserName));
+            string serverFolder = ServerFolder(user);
             foreach (string item in items)
             {
                 string localPath = Path.Combine(localFolder, item);
@@ -113,6 +113,26 @@ namespace Ixtelin.Storage
                 results.Add(new DataSyncItemResult(item, action));
             }
             Singleton<MainStorage>.Instance.SetLastSyncDate(user, DateTime.Now);
+        }
+
+        private static string ServerFolder(IxtelinUser user)
+        {
+            return Path.Combine(CloudFolder, MainStorage.FolderName(user.UserName));
+        }
+
+        /// <summary>
+        /// Uploads the user's item when its local copy exists and differs from the server-side one.
+        /// </summary>
+        internal static void Upload(IxtelinUser user, string item)
+        {
+            string localPath = Path.Combine(Singleton<MainStorage>.Instance.AccountFolder(user), item);
+            string serverPath = Path.Combine(ServerFolder(user), item);
+            DateTime localTime = newestWriteTime(localPath);
+            if (DateTime.MinValue != localTime && localTime != newestWriteTime(serverPath))
+            {
+                replace(localPath, serverPath);
+                _logger.Debug("DataSyncer::Upload {0} of {1}", item, user.UserName);
+            }
         }
 
         /// <summary>

@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Reflection;
+using System.Threading;
 using System.Xml.Linq;
 using Ixtelin.Daltevia.Common;
 using Ixtelin.UpdateClient;
@@ -35,7 +36,8 @@ namespace Ixtelin.Storage
 
     public enum AsyncUploadCompletedStatus
     {
-        Success
+        Success,
+        InProgress
     }
 
     public class IxtelinUser
@@ -122,6 +124,7 @@ namespace Ixtelin.Storage
 
         private readonly object _lock = new object();
         private readonly List<IntPtr> _networkWindows = new List<IntPtr>();
+        private Thread _upload;
 
         public event Action<IxtelinUser> LoginComplete;
         public event Action<IxtelinUser> LogoutBegin;
@@ -151,12 +154,20 @@ namespace Ixtelin.Storage
             ProjectSubFolder("Accounts");
         }
 
+        /// <summary>
+        /// Waits for a running profile upload to finish.
+        /// </summary>
         public void Shutdown()
         {
             _logger.Debug("MainStorage::Shutdown");
             lock (_lock)
             {
                 _networkWindows.Clear();
+            }
+            Thread upload = _upload;
+            if (null != upload)
+            {
+                upload.Join();
             }
         }
 
@@ -384,16 +395,38 @@ namespace Ixtelin.Storage
         }
 
         /// <summary>
-        /// Uploads finish at once, so there is never one in progress.
+        /// InProgress while a profile upload runs.
         /// </summary>
         public AsyncUploadCompletedStatus IsAsyncUploadCompleted()
         {
-            return AsyncUploadCompletedStatus.Success;
+            Thread upload = _upload;
+            return null != upload && upload.IsAlive ? AsyncUploadCompletedStatus.InProgress : AsyncUploadCompletedStatus.Success;
         }
 
+        /// <summary>
+        /// Uploads the signed-in user's profiles (the Devices item) to the cloud on a thread of
+        /// its own, which the process waits for before it exits; nobody signed in: nothing.
+        /// </summary>
         public void PushUserProfilesAsync()
         {
-            _logger.Debug("MainStorage::PushUserProfilesAsync done");
+            IxtelinUser user = CurrentUser;
+            if (null == user)
+            {
+                _logger.Debug("MainStorage::PushUserProfilesAsync no user signed in");
+                return;
+            }
+            _upload = new Thread(() =>
+            {
+                try
+                {
+                    DataSyncer.Upload(user, "Devices");
+                }
+                catch (Exception ex)
+                {
+                    _logger.Error(ex, "MainStorage::PushUserProfilesAsync failed");
+                }
+            });
+            _upload.Start();
         }
 
         /// <summary>
