@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Ixtelin.Daltevia.Common;
 using Ixtelin.Daltevia.Settings;
 using Ixtelin.Daltevia.UI;
+using Ixtelin.Storage;
 using Ixtelin.UpdateClient;
 using Xunit;
 
@@ -14,24 +16,26 @@ namespace Synapse.Tests
 {
     /// <summary>
     /// Update checks through UpdateDetails on the update stand-in, with a catalogue of the tests'
-    /// own: a newer product package, a package for the attached keyboard (0x0203), and one for
-    /// the common configurator at the installed plug-in's version.
+    /// own: a newer product package, a package for the two attached keyboards (0x0203, newer than
+    /// the configurator's), one for the attached mouse (0x0043) and one for the common
+    /// configurator, both at the installed version.
     /// </summary>
     public class UpdateDetailsTests : IDisposable
     {
         private readonly string _catalogue = TestFolder.Path("UpdateCatalogue.xml");
         private readonly string _devicesFile = TestFolder.Path("devices.txt");
-        private readonly List<RzDevice> _attached = new List<RzDevice> { new RzDevice(0x153A, 0x0203, 0x11) };
+        private readonly List<RzDevice> _attached = new List<RzDevice> { new RzDevice(0x153A, 0x0203, 0x11), new RzDevice(0x153A, 0x0203, 0x12), new RzDevice(0x153A, 0x0043, 0x5) };
 
         public UpdateDetailsTests()
         {
             File.WriteAllText(_catalogue, "<UpdateCatalogue>" +
                 "<Package Name=\"Synapse\" Product=\"Daltevia\" Manifest=\"Ixtelin Synapse Framework\" Version=\"9.0.0.0\" />" +
                 "<Package Name=\"Tarn Keyboard\" Pid=\"0x0203\" Manifest=\"TarnKeyboard\" Version=\"1.1.0.0\" />" +
+                "<Package Name=\"Kestrel Mouse\" Pid=\"0x0043\" Manifest=\"KestrelMouse\" Version=\"2.1.0.0\" />" +
                 "<Package Name=\"Common Configurator\" Manifest=\"Ixtelin Common Configurator\" Version=\"" + Singleton<CommonConfigLoader>.Instance.DLLVersion + "\" />" +
                 "</UpdateCatalogue>");
-            // The attached keyboard is in the system's device list too: it must not be registered twice.
-            File.WriteAllText(_devicesFile, "153a 0203 11\n");
+            // The attached devices are in the system's device list too: they must not be registered twice.
+            File.WriteAllText(_devicesFile, "153a 0203 11\n153a 0203 12\n153a 0043 5\n");
             Environment.SetEnvironmentVariable("SYNAPSE_UPDATE_CATALOGUE", _catalogue);
             Environment.SetEnvironmentVariable("SYNAPSE_DEVICES_FILE", _devicesFile);
         }
@@ -40,6 +44,7 @@ namespace Synapse.Tests
         {
             Environment.SetEnvironmentVariable("SYNAPSE_UPDATE_CATALOGUE", null);
             Environment.SetEnvironmentVariable("SYNAPSE_DEVICES_FILE", null);
+            File.Delete(Path.Combine(Singleton<MainStorage>.Instance.ProjectSubFolder("ProductUpdates"), "Installed.xml"));
         }
 
         /// <summary>
@@ -68,12 +73,21 @@ namespace Synapse.Tests
         }
 
         [Fact]
-        public void ManualCheckCompletesWithThePendingUpdatesOfTheCatalogue()
+        public void ManualCheckOfTwoUnitsOfOneModelCompletesWithOnlyTheNewerPackages()
         {
             var result = manualCheck();
 
             Assert.True(result.Item2);
             Assert.Equal(new[] { "Synapse", "Tarn Keyboard" }, result.Item1.Select(p => p.Name));
+        }
+
+        [Fact]
+        public void PackagesTheUpdaterInstalledAreNotOfferedAgain()
+        {
+            // The updater's record after PerformUpdates, which ends the process it runs in.
+            typeof(UpdaterWorkList).GetMethod("RecordInstalled", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { manualCheck().Item1 });
+
+            Assert.Empty(manualCheck().Item1);
         }
 
         [Fact]

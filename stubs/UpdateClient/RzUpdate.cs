@@ -6,15 +6,20 @@
 //     <Package Name="..." Product="Daltevia" Pid="0x0203" Manifest="..." Version="1.2.3.4" />
 //   </UpdateCatalogue>
 // Product and Pid (decimal or 0x hex) are optional. Installing is the updater's job, another
-// program: PerformUpdates leaves it the work list and asks the tray to shut down.
+// program: PerformUpdates leaves it the work list, asks the tray to shut down and then does the
+// updater's part: it records the packages as installed, has RestartApp start Synapse again with
+// -update_completed succeeded once this process has ended, and ends it.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
 using Ixtelin.Daltevia.Common;
+using Ixtelin.Daltevia.UI;
+using Ixtelin.Daltevia.UISDK;
 using Ixtelin.Storage;
 
 namespace Ixtelin.UpdateClient
@@ -86,6 +91,7 @@ namespace Ixtelin.UpdateClient
         private readonly object _lock = new object();
         private readonly HashSet<string> _products = new HashSet<string>();
         private readonly HashSet<uint> _pids = new HashSet<uint>();
+        private readonly HashSet<Tuple<uint, uint, long>> _devices = new HashSet<Tuple<uint, uint, long>>();
         private readonly Dictionary<string, string> _installed = new Dictionary<string, string>();
 
         /// <summary>
@@ -118,6 +124,7 @@ namespace Ixtelin.UpdateClient
             {
                 _products.Clear();
                 _pids.Clear();
+                _devices.Clear();
                 _installed.Clear();
             }
         }
@@ -139,16 +146,18 @@ namespace Ixtelin.UpdateClient
         }
 
         /// <summary>
-        /// Throws ArgumentException when the device's PID is already registered.
+        /// Throws ArgumentException when the same device (VID, PID and handle) is already
+        /// registered; another unit of the same model registers.
         /// </summary>
         public void RegisterForDeviceUpdates(RzDevice device)
         {
             lock (_lock)
             {
-                if (!_pids.Add(device.PID))
+                if (!_devices.Add(Tuple.Create(device.VID, device.PID, device.Handle)))
                 {
-                    throw new ArgumentException(string.Format("PID 0x{0:X4} is already registered", device.PID), "device");
+                    throw new ArgumentException(string.Format("Device {0:X4}/{1:X4}/{2:X} is already registered", device.VID, device.PID, device.Handle), "device");
                 }
+                _pids.Add(device.PID);
             }
         }
 
@@ -163,7 +172,9 @@ namespace Ixtelin.UpdateClient
         /// <summary>
         /// Fills updateList with the catalogue's pending packages: those offered (product or PID
         /// registered, or manifest installed) whose manifest has no installed version or an older
-        /// one. An unreadable catalogue leaves the list empty.
+        /// one. The installed version is the registered one, else for a package offered through
+        /// its PID the configurator's device of that PID and manifest; an install the updater
+        /// recorded wins when newer. An unreadable catalogue leaves the list empty.
         /// </summary>
         public UpdateCheckStatus CheckForUpdates(ref RzUpdateList updateList)
         {
@@ -174,19 +185,35 @@ namespace Ixtelin.UpdateClient
                 return UpdateCheckStatus.CatalogueUnreadable;
             }
 
+            Dictionary<string, Version> recorded = UpdaterWorkList.RecordedInstalls();
             lock (_lock)
             {
                 foreach (RzUpdatePackage package in catalogue)
                 {
                     string installed;
                     bool hasInstalled = _installed.TryGetValue(package.Manifest, out installed);
-                    bool offered = _products.Contains(package.Product) || (0 != package.Pid && _pids.Contains(package.Pid)) || hasInstalled;
+                    bool byPid = 0 != package.Pid && _pids.Contains(package.Pid);
+                    bool offered = _products.Contains(package.Product) || byPid || hasInstalled;
                     if (!offered)
                     {
                         continue;
                     }
+                    if (!hasInstalled && byPid)
+                    {
+                        PluginDevice device = Singleton<CommonConfigLoader>.Instance.FindDevice(package.Pid);
+                        if (null != device && device.IsInstalled && device.ManifestName == package.Manifest)
+                        {
+                            installed = device.InstallVersion;
+                        }
+                    }
                     Version installedVersion;
-                    if (!hasInstalled || !Version.TryParse(installed, out installedVersion) || installedVersion < new Version(package.Version))
+                    Version recordedVersion;
+                    Version.TryParse(installed, out installedVersion);
+                    if (recorded.TryGetValue(package.Manifest, out recordedVersion) && (null == installedVersion || recordedVersion > installedVersion))
+                    {
+                        installedVersion = recordedVersion;
+                    }
+                    if (null == installedVersion || installedVersion < new Version(package.Version))
                     {
                         updateList.Add(package);
                     }
@@ -199,7 +226,9 @@ namespace Ixtelin.UpdateClient
 
         /// <summary>
         /// Hands the list to the updater: it becomes UpdaterWorkList.Current and the tray is asked
-        /// to shut down.
+        /// to shut down. Then the updater's part: the packages are recorded as installed,
+        /// RestartApp starts Synapse again with -update_completed succeeded once this process has
+        /// ended, and this process ends.
         /// </summary>
         public UpdateResultStatus PerformUpdates(RzUpdateList updateList)
         {
@@ -214,6 +243,17 @@ namespace Ixtelin.UpdateClient
             }
             _logger.Debug("RzUpdate::PerformUpdates {0} package(s) handed to the updater", updateList.Count);
             ShutdownCallback?.Invoke();
+
+            try
+            {
+                UpdaterWorkList.RecordInstalled(updateList);
+                Process.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RestartApp.exe"), Process.GetCurrentProcess().Id + " -update_completed succeeded");
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "RzUpdate::PerformUpdates could not install or restart");
+            }
+            Environment.Exit(0);
             return UpdateResultStatus.Success;
         }
 

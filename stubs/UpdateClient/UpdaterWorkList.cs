@@ -1,6 +1,9 @@
 // Stand-in for the work list that the update client leaves for the updater (another program). It
 // is kept in ProductUpdates/WorkList.xml of the project folder, so it survives a restart; the list
-// of the run before is kept in ProductUpdates/WorkList.previous.xml.
+// of the run before is kept in ProductUpdates/WorkList.previous.xml. The packages the updater
+// installed are recorded in ProductUpdates/Installed.xml.
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -25,6 +28,11 @@ namespace Ixtelin.UpdateClient
         private static string PreviousPath
         {
             get { return Path.Combine(Singleton<MainStorage>.Instance.ProjectSubFolder("ProductUpdates"), "WorkList.previous.xml"); }
+        }
+
+        private static string InstalledPath
+        {
+            get { return Path.Combine(Singleton<MainStorage>.Instance.ProjectSubFolder("ProductUpdates"), "Installed.xml"); }
         }
 
         /// <summary>
@@ -80,6 +88,44 @@ namespace Ixtelin.UpdateClient
                 File.Delete(CurrentPath);
                 File.Delete(PreviousPath);
             }
+        }
+
+        /// <summary>
+        /// The updater's record of the packages it installed.
+        /// </summary>
+        internal static void RecordInstalled(RzUpdateList packages)
+        {
+            lock (_lock)
+            {
+                XElement installed = File.Exists(InstalledPath) ? XElement.Load(InstalledPath) : new XElement("Installed");
+                installed.Add(packages.Select(p => p.ToXml()));
+                installed.Save(InstalledPath);
+            }
+        }
+
+        /// <summary>
+        /// The newest recorded install of each manifest.
+        /// </summary>
+        internal static Dictionary<string, Version> RecordedInstalls()
+        {
+            var versions = new Dictionary<string, Version>();
+            lock (_lock)
+            {
+                if (!File.Exists(InstalledPath))
+                {
+                    return versions;
+                }
+                foreach (RzUpdatePackage package in XElement.Load(InstalledPath).Elements("Package").Select(RzUpdatePackage.FromXml))
+                {
+                    Version version = new Version(package.Version);
+                    Version known;
+                    if (!versions.TryGetValue(package.Manifest, out known) || version > known)
+                    {
+                        versions[package.Manifest] = version;
+                    }
+                }
+            }
+            return versions;
         }
 
         private static void write(RzUpdateList packages)
