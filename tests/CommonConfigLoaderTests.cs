@@ -131,7 +131,7 @@ namespace Synapse.Tests
             Assert.True(loader.StartConfig());
             loader.UnloadDLL();
             Assert.False(loader.IsInstalled);
-            Assert.True(loader.IsLoaded);
+            Assert.False(loader.IsLoaded);
             Assert.False(loader.StartConfig());
         }
     }

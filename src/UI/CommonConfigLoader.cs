@@ -74,8 +74,9 @@ namespace Ixtelin.Daltevia.UI
                 _logger.Debug("CommonConfig::UnloadDLL");
                 CommonConfigNativeOps.FreeNativeLibrary();
                 // Clearing the plugin info makes IsInstalled false, so StartConfig refuses to
-                // reload until a new instance is built. IsLoaded is not reset here.
+                // reload until a new instance is built. The library is gone, so IsLoaded is reset.
                 __pluginInfo = null;
+                IsLoaded = false;
             }
         }
 
