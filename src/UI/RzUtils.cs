@@ -15,13 +15,18 @@ namespace Ixtelin.Daltevia.UI
             bool bReturn = false;
 
             bool createdNew;
-            // The first caller creates the mutex and owns it, so WaitOne succeeds for that caller.
-            // A true result means another process holds the mutex. The mutex is never released or
-            // disposed here.
-            Mutex mutex = new Mutex(true, "F620496E-1CB7-4490-850A-E98ABDD5A0B3", out createdNew);
-            if (!mutex.WaitOne(TimeSpan.Zero, true))
+            // A true result means another process holds the mutex. When WaitOne takes it, it is
+            // released again, and the handle is disposed, so the wizard can still take it.
+            using (Mutex mutex = new Mutex(false, "F620496E-1CB7-4490-850A-E98ABDD5A0B3", out createdNew))
             {
-                bReturn = true;
+                if (!mutex.WaitOne(TimeSpan.Zero, true))
+                {
+                    bReturn = true;
+                }
+                else
+                {
+                    mutex.ReleaseMutex();
+                }
             }
 
             return bReturn;
