@@ -58,25 +58,26 @@ namespace Ixtelin.Daltevia
         {
             Device           device    = new Device { Handle = hHandle, Pid = dwProductId, Vid = dwVendorId };
             DETECTEVENTTYPE  eventFlag = (DETECTEVENTTYPE)Flag;
+            OnDeviceChangedDelegate callback = this._callback;
 
             if (eventFlag == DETECTEVENTTYPE.DETECTEVENT_CONNECT)
             {
                 _logger.Debug("{0}: CONNECT - detected VID={1}, PID={2}, HNDL={3}", MethodBase.GetCurrentMethod().Name, dwVendorId, dwProductId, hHandle);
-                // Checked before invoking because the delegate becomes null once the last
-                // subscriber unsubscribes.
-                if (this._callback != null)
+                // Read once and checked before invoking because the delegate becomes null once
+                // the last subscriber unsubscribes.
+                if (callback != null)
                 {
                     // The third argument is always 0 here; subscribers cannot rely on it as a
                     // count of plugged devices.
-                    this._callback(device, true, 0);
+                    callback(device, true, 0);
                 }
             }
             else if (eventFlag == DETECTEVENTTYPE.DETECTEVENT_DISCONNECT)
             {
                 _logger.Debug("{0}: DISCONN - detected VID={1}, PID={2}, HNDL={3}", MethodBase.GetCurrentMethod().Name, dwVendorId, dwProductId, hHandle);
-                if (this._callback != null)
+                if (callback != null)
                 {
-                    this._callback(device, false, 0);
+                    callback(device, false, 0);
                 }
             }
         }
