@@ -83,6 +83,11 @@ namespace Ixtelin.Daltevia.UI
         /// </summary>
         private static Mutex updateCheckMutex = new Mutex();
         private System.Timers.Timer updateCheckerTimer = null;
+        /// <summary>
+        /// Guards updateCheckerTimer. The timer's Elapsed handler cancels and restarts it on a pool
+        /// thread, while the UI thread starts and cancels it too.
+        /// </summary>
+        private readonly object updateCheckerLock = new object();
         bool _loggingout = false;
         /// <summary>
         /// Guards __plugEventQueue. Device-manager callbacks enqueue from any thread, and
@@ -761,11 +766,14 @@ namespace Ixtelin.Daltevia.UI
 
         private void updateCheckerCancel()
         {
-            if (updateCheckerTimer != null)
+            lock (updateCheckerLock)
             {
-                updateCheckerTimer.Stop();
-                updateCheckerTimer.Dispose();
-                updateCheckerTimer = null;
+                if (updateCheckerTimer != null)
+                {
+                    updateCheckerTimer.Stop();
+                    updateCheckerTimer.Dispose();
+                    updateCheckerTimer = null;
+                }
             }
         }
 
@@ -779,38 +787,41 @@ namespace Ixtelin.Daltevia.UI
         /// </summary>
         private void updateCheckerStart(int nextUpdate)
         {
-            if (updateCheckerTimer != null)
+            lock (updateCheckerLock)
             {
-                updateCheckerCancel();
-            }
-
-            try
-            {
-                if (nextUpdate <= 0)
+                if (updateCheckerTimer != null)
                 {
-                    _logger.Debug("UpdateChecker:: Timer value={0}", nextUpdate);
-                    return;
+                    updateCheckerCancel();
                 }
 
-                if (nextUpdate> Ixtelin.Daltevia.UI.Properties.Settings.Default.UpdateCheckTimer)
+                try
                 {
-                    nextUpdate = Ixtelin.Daltevia.UI.Properties.Settings.Default.UpdateCheckTimer;
+                    if (nextUpdate <= 0)
+                    {
+                        _logger.Debug("UpdateChecker:: Timer value={0}", nextUpdate);
+                        return;
+                    }
+
+                    if (nextUpdate> Ixtelin.Daltevia.UI.Properties.Settings.Default.UpdateCheckTimer)
+                    {
+                        nextUpdate = Ixtelin.Daltevia.UI.Properties.Settings.Default.UpdateCheckTimer;
+                    }
+                    // The product is computed in int before widening to double. Minute values above
+                    // about 35791 would overflow.
+                    double minToMs = nextUpdate * 60 * 1000;
+                    updateCheckerTimer = new System.Timers.Timer(minToMs);
+
+                    updateCheckerTimer.Elapsed += updateCheckerExecute;
+
+                    updateCheckerTimer.Start();
+
+                    var expireAt = DateTime.Now.AddMilliseconds(minToMs);
+                    _logger.Debug("UpdateChecker:: Started, Expire @ {0:MM-dd HH:mm:ss}, ", expireAt);
                 }
-                // The product is computed in int before widening to double. Minute values above
-                // about 35791 would overflow.
-                double minToMs = nextUpdate * 60 * 1000;
-                updateCheckerTimer = new System.Timers.Timer(minToMs);
-
-                updateCheckerTimer.Elapsed += updateCheckerExecute;
-
-                updateCheckerTimer.Start();
-
-                var expireAt = DateTime.Now.AddMilliseconds(minToMs);
-                _logger.Debug("UpdateChecker:: Started, Expire @ {0:MM-dd HH:mm:ss}, ", expireAt);
-            }
-            catch (Exception e)
-            {
-                _logger.Debug(e, "UpdateChecker:: Failed to start");
+                catch (Exception e)
+                {
+                    _logger.Debug(e, "UpdateChecker:: Failed to start");
+                }
             }
         }
 
@@ -1327,7 +1338,10 @@ namespace Ixtelin.Daltevia.UI
 
                 _logger.Debug("shutdownDaltevia::stop updater");
                 updateCheckerCancel();
-                updater.ShutDownUpdateChecker();
+                if (null != updater)
+                {
+                    updater.ShutDownUpdateChecker();
+                }
 
                 // Devices are reported as unplugged while _deviceMgr still exists, because
                 // ReportActiveDevices reads its device list.
