@@ -126,9 +126,9 @@ namespace Ixtelin.Daltevia.UI
         {
             ProcessStartInfo psi = new ProcessStartInfo();
             string fileName = Path.Combine(launchFolder, launchFilename);
-            // The arguments are joined with spaces without quoting, so an argument that contains
-            // spaces is split in the new process.
-            string args = string.Join(" ", launchArguments);
+            // The arguments are joined with spaces; one that contains a space is quoted, so the
+            // new process receives it whole.
+            string args = string.Join(" ", Array.ConvertAll(launchArguments, a => a.Contains(" ") ? "\"" + a + "\"" : a));
 
             _logger.Debug("{0}::launch [{1}] | [{2}]", appSignature, fileName, args);
 
