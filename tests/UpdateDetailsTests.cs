@@ -51,7 +51,7 @@ namespace Synapse.Tests
         /// Starts a manual check and waits for it to complete; returns the pending updates and
         /// whether the loading dialog was up until then.
         /// </summary>
-        private Tuple<RzUpdateList, bool> manualCheck()
+        private Tuple<RzUpdateList, bool> manualCheck(List<RzDevice> devices = null)
         {
             RzUpdateList pending = null;
             bool loadingShown = false;
@@ -66,7 +66,7 @@ namespace Synapse.Tests
                     Dialogs.HideLoadingDialog();
                     completed.Set();
                 };
-                Assert.Equal(UpdateResult.Success, updater.StartUpdateCycle(UpdateType.Manual, _attached, 0));
+                Assert.Equal(UpdateResult.Success, updater.StartUpdateCycle(UpdateType.Manual, devices ?? _attached, 0));
             });
             Assert.True(completed.WaitOne(TimeSpan.FromSeconds(30)));
             return Tuple.Create(pending, loadingShown);
@@ -96,6 +96,34 @@ namespace Synapse.Tests
             File.WriteAllText(_catalogue, "not a catalogue");
 
             Assert.Empty(manualCheck().Item1);
+        }
+
+        [Fact]
+        public void ACheckThatFailsCompletesWithNoPendingUpdates()
+        {
+            // The same device twice: its second registration throws.
+            Assert.Empty(manualCheck(_attached.Concat(_attached).ToList()).Item1);
+        }
+
+        [Fact]
+        public void ACycleTheCompletionHandlerStartsKeepsItsType()
+        {
+            var types = new List<UpdateType>();
+            var completed = new ManualResetEvent(false);
+            Ui.Run(() =>
+            {
+                var updater = new UpdateDetails();
+                updater.UpdateCheckCompleted += () =>
+                {
+                    types.Add(updater.CurrentUpdateType);
+                    if (1 == types.Count) updater.StartUpdateCycle(UpdateType.Timer, _attached, 0);
+                    else completed.Set();
+                };
+                updater.StartUpdateCycle(UpdateType.ForceUpdate, _attached, 0);
+            });
+
+            Assert.True(completed.WaitOne(TimeSpan.FromSeconds(30)));
+            Assert.Equal(new List<UpdateType> { UpdateType.ForceUpdate, UpdateType.Timer }, types);
         }
 
         [Fact]

@@ -81,8 +81,13 @@ namespace Ixtelin.Daltevia.UI
             var uiScheduler = TaskScheduler.FromCurrentSynchronizationContext();
             // First task: run in the background
             Task task = Task<RzUpdateList>.Factory.StartNew(() => CheckForUpdates())
-                // Second task: run on the UI/Main thread after the first task is done
-                .ContinueWith(e => LaunchUpdater(e.Result), uiScheduler);
+                // Second task: run on the UI/Main thread after the first task is done; a check
+                // that failed completes with no pending updates
+                .ContinueWith(e =>
+                {
+                    if (e.IsFaulted) _logger.Debug(e.Exception, "StartTask: the check for updates failed");
+                    LaunchUpdater(e.IsFaulted ? new RzUpdateList() : e.Result);
+                }, uiScheduler);
         }
 
         /// <summary>
@@ -173,8 +178,7 @@ namespace Ixtelin.Daltevia.UI
         }
 
         /// <summary>
-        /// Runs on the UI scheduler. If CheckForUpdates threw, e.Result rethrows and this method is
-        /// never reached.
+        /// Runs on the UI scheduler, with an empty list when CheckForUpdates threw.
         /// </summary>
         private void LaunchUpdater(RzUpdateList pendingUpdates)
         {
@@ -194,8 +198,9 @@ namespace Ixtelin.Daltevia.UI
                 UpdateCheckCompleted();
             }
 
-            // Reset after the callback, so the handler still sees the type that started the check.
-            _currentUpdateType = UpdateType.Idle;
+            // Reset after the callback, so the handler still sees the type that started the check,
+            // unless the handler started a new cycle, which keeps its own type.
+            if (!this._isBusy) _currentUpdateType = UpdateType.Idle;
         }
 
         /// <summary>
@@ -295,9 +300,10 @@ namespace Ixtelin.Daltevia.UI
                     {
                         vDevice.RegisterExternalManifests();
                     }
-                    // These PIDs are not added to devicePidSet, so a PID that is also in the HID
-                    // list is registered twice.
+                    // A PID already registered from the devices above is not registered again.
+                    if (devicePidSet.Contains(vDevice.PID)) continue;
                     Singleton<RzUpdate>.Instance.RegisterForDeviceUpdatesByPid((int)vDevice.PID);
+                    devicePidSet.Add(vDevice.PID);
                 }
             }
 
