@@ -185,18 +185,21 @@ namespace Ixtelin.Daltevia.UI
             {
                 // A request is accepted only if the queue is empty or its category matches the
                 // item at the head; a different category is dropped rather than queued. The count
-                // and peek are separate calls, so another thread can change the queue between
-                // them.
-                if ((0 == updateCheckWorkQueue.Count) || (category == ((UpdateCheckWorkItem)updateCheckWorkQueue.Peek()).category))
+                // and peek are made under the queue's lock, so the worker cannot empty the queue
+                // between them.
+                lock (updateCheckWorkQueue.SyncRoot)
                 {
-                    UpdateCheckWorkItem wq = new UpdateCheckWorkItem(userData, category);
-                    updateCheckWorkQueue.Enqueue((object)wq);
-
-                    if (!isBusy)
+                    if ((0 == updateCheckWorkQueue.Count) || (category == ((UpdateCheckWorkItem)updateCheckWorkQueue.Peek()).category))
                     {
-                        updateCheckEvent.Set();
+                        UpdateCheckWorkItem wq = new UpdateCheckWorkItem(userData, category);
+                        updateCheckWorkQueue.Enqueue((object)wq);
+
+                        if (!isBusy)
+                        {
+                            updateCheckEvent.Set();
+                        }
+                        result = true;
                     }
-                    result = true;
                 }
             }
             catch (Exception ex)
@@ -238,6 +241,12 @@ namespace Ixtelin.Daltevia.UI
         //
         public void Shutdown()
         {
+            if (null != updateCheckTimer)
+            {
+                updateCheckTimer.Dispose();
+                updateCheckTimer = null;
+            }
+
             _logger.Debug("{0}: Cancelling the update checker thread", MethodBase.GetCurrentMethod().Name);
             // Only raises the cancellation flag; the worker notices it after waking.
             UpdateCheckThread.Cancel();
@@ -268,7 +277,7 @@ namespace Ixtelin.Daltevia.UI
 
         void UpdateCheckProgressHandler(object sender, ProgressChangedEventArgs e)
         {
-            _logger.Debug("{0}: Progress: %d", MethodBase.GetCurrentMethod().Name, e.ProgressPercentage);
+            _logger.Debug("{0}: Progress: {1}", MethodBase.GetCurrentMethod().Name, e.ProgressPercentage);
         }
 
         void UpdateCheckCompleteHandler(object sender, RunWorkerCompletedEventArgs e)
@@ -287,8 +296,8 @@ namespace Ixtelin.Daltevia.UI
             UpdateCheckCompleteEventArgs args = new UpdateCheckCompleteEventArgs();
             WorkerThread wt = (WorkerThread)UpdateCheckThread;
 
-            // One list is reused for every pass and cleared at the start of each, so the list
-            // posted to the interface thread is the same object the next pass clears.
+            // Each pass gathers into a list and posts an args object of its own, so the next pass
+            // leaves the ones posted to the interface thread alone.
             pendingUpdates = new RzUpdateList();
 
             try
@@ -302,7 +311,12 @@ namespace Ixtelin.Daltevia.UI
                 while (!wt.CancellationPending)
                 {
                     _logger.Debug("{0}: Waiting to be signaled to begin checking for updates", MethodBase.GetCurrentMethod().Name);
-                    updateCheckEvent.WaitOne();
+                    // Work queued while the last drain was finishing saw isBusy and signalled
+                    // nothing, so the worker waits only when the queue is empty.
+                    if (0 == updateCheckWorkQueue.Count)
+                    {
+                        updateCheckEvent.WaitOne();
+                    }
                     if (0 < updateCheckWorkQueue.Count)
                     {
                         if (wt.CancellationPending)
@@ -310,18 +324,16 @@ namespace Ixtelin.Daltevia.UI
 
                         // Results from one drain accumulate across all items; only the last item's
                         // category and userData are reported.
-                        pendingUpdates.Clear();
+                        pendingUpdates = new RzUpdateList();
                         category = UpdateCategory.unknown;
                         ud = null;
 
+                        _logger.Debug("{0}: Blocking for other threads", MethodBase.GetCurrentMethod().Name);
+                        // Taken once for the whole drain and released once after it.
+                        updateCheckMutex.WaitOne();
+
                         while ((0 < updateCheckWorkQueue.Count) && !wt.CancellationPending)
                         {
-                            _logger.Debug("{0}: Blocking for other threads", MethodBase.GetCurrentMethod().Name);
-                            // Taken once per dequeued item but released only once after the drain,
-                            // so it is held recursively; a Mutex must be released as many times as
-                            // acquired.
-                            updateCheckMutex.WaitOne();
-
                             isBusy = true;
 
                             _logger.Debug("{0}: Busy now", MethodBase.GetCurrentMethod().Name);
@@ -336,52 +348,59 @@ namespace Ixtelin.Daltevia.UI
 
                             _logger.Debug("{0}: No longer paused", MethodBase.GetCurrentMethod().Name);
 
-                            switch (wq.category)
+                            // An error ends only this request; the drain goes on.
+                            try
                             {
-                                case UpdateCategory.forceUpdates:
-                                    {
-                                        _logger.Debug("{0}: Category: {1}", MethodBase.GetCurrentMethod().Name, wq.category);
-                                        getPendingUpdates();
-                                    }
-                                    break;
-
-                                case UpdateCategory.installConfigurator:
-                                    {
-                                        _logger.Debug("{0}: Category: {1}", MethodBase.GetCurrentMethod().Name, wq.category);
-                                        RzDevice d = wq.userData as RzDevice;
-                                        // Here userData must be an RzDevice; any other value makes
-                                        // d null and the pass ends in the catch handler, which
-                                        // stops the worker.
-                                        if (IXTELIN_BOOTLOADER_PID == d.PID)
+                                switch (wq.category)
+                                {
+                                    case UpdateCategory.forceUpdates:
                                         {
-                                            getBootLoaderUpdates();
-                                        }
-                                        else
-                                        {
+                                            _logger.Debug("{0}: Category: {1}", MethodBase.GetCurrentMethod().Name, wq.category);
                                             getPendingUpdates();
                                         }
-                                    }
-                                    break;
+                                        break;
 
-                                //
-                                // No category included in the workitem?
-                                //
-                                case UpdateCategory.ConfiguratorWantsUpdates:
-                                default:
-                                    {
-                                        _logger.Debug("{0}: Category: {1} (default)", MethodBase.GetCurrentMethod().Name, wq.category);
-                                        getPendingUpdates();
-
-                                        // If main update categories are not ready, then check for new bootloading stuff...
-                                        if (!updatesAreReady)
+                                    case UpdateCategory.installConfigurator:
                                         {
-                                            _logger.Debug("{0}: Waiting for un-pause signal", MethodBase.GetCurrentMethod().Name);
-                                            updateCheckPauseEvent.WaitOne();
-                                            _logger.Debug("{0}: No longer paused", MethodBase.GetCurrentMethod().Name);
-                                            getBootLoaderUpdates();
+                                            _logger.Debug("{0}: Category: {1}", MethodBase.GetCurrentMethod().Name, wq.category);
+                                            RzDevice d = wq.userData as RzDevice;
+                                            // Here userData must be an RzDevice; any other value makes
+                                            // d null and the request ends in the catch handler below.
+                                            if (IXTELIN_BOOTLOADER_PID == d.PID)
+                                            {
+                                                getBootLoaderUpdates();
+                                            }
+                                            else
+                                            {
+                                                getPendingUpdates();
+                                            }
                                         }
-                                    }
-                                    break;
+                                        break;
+
+                                    //
+                                    // No category included in the workitem?
+                                    //
+                                    case UpdateCategory.ConfiguratorWantsUpdates:
+                                    default:
+                                        {
+                                            _logger.Debug("{0}: Category: {1} (default)", MethodBase.GetCurrentMethod().Name, wq.category);
+                                            getPendingUpdates();
+
+                                            // If main update categories are not ready, then check for new bootloading stuff...
+                                            if (!updatesAreReady)
+                                            {
+                                                _logger.Debug("{0}: Waiting for un-pause signal", MethodBase.GetCurrentMethod().Name);
+                                                updateCheckPauseEvent.WaitOne();
+                                                _logger.Debug("{0}: No longer paused", MethodBase.GetCurrentMethod().Name);
+                                                getBootLoaderUpdates();
+                                            }
+                                        }
+                                        break;
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                _logger.Debug("{0}: Request failed: {1}", MethodBase.GetCurrentMethod().Name, ex);
                             }
 
                             _logger.Debug("{0}: Waiting for un-pause signal", MethodBase.GetCurrentMethod().Name);
@@ -389,6 +408,7 @@ namespace Ixtelin.Daltevia.UI
                             _logger.Debug("{0}: No longer paused", MethodBase.GetCurrentMethod().Name);
                         }
 
+                        args = new UpdateCheckCompleteEventArgs();
                         args.pendingUpdates = pendingUpdates;
                         args.category = category;
                         args.userData = ud;
@@ -405,8 +425,8 @@ namespace Ixtelin.Daltevia.UI
             }
             catch (Exception ex)
             {
-                // Any exception leaves the loop, so the worker stops for good; the shared mutex
-                // stays held and isBusy stays true.
+                // An error of one request is handled in the drain; anything else leaves the loop
+                // and the worker stops.
                 _logger.Debug("{0}: Got exception: {1}", MethodBase.GetCurrentMethod().Name, ex.Message);
             }
             finally
@@ -545,7 +565,11 @@ namespace Ixtelin.Daltevia.UI
                         }
 
                         int pid = (int)dev.PID;
-                        Singleton<RzUpdate>.Instance.RegisterForDeviceUpdatesByPid(pid);
+                        // A PID already registered from the device list is not registered again.
+                        if (!rzHiddev.DistinctPIDs.Contains((ushort)pid))
+                        {
+                            Singleton<RzUpdate>.Instance.RegisterForDeviceUpdatesByPid(pid);
+                        }
                     }
                 }
             }
