@@ -1957,6 +1957,9 @@ namespace Ixtelin.Daltevia.UI
 
                     foreach (var p in Singleton<CommonConfigLoader>.Instance.PluginInfo.VirtualDevices.Where(p => p.IsInstalled))
                     {
+                        // Virtual devices are plug-in devices too: one not plugged in is registered above.
+                        if (!presentList.DistinctPIDs.Contains((ushort)p.PID))
+                            continue;
                         p.RegisterExternalManifests();
                         Singleton<RzUpdate>.Instance.RegisterForDeviceUpdatesByPid((int)p.PID);
                     }
