@@ -572,7 +572,7 @@ namespace Ixtelin.Daltevia.UI
             if (Singleton<Ixtelin.Daltevia.UI.CommonConfigLoader>.Instance.IsLoaded)
             {
                 // signal device PID change detection is complete
-                RzDevice lastPid = new RzDevice(0x153a, IXTELIN_PID_LAST);  // VID 5426/0x153A, PID 999999999/0x3B9AC9FF
+                RzDevice lastPid = new RzDevice(0x153a, IXTELIN_PID_LAST);  // VID 5434/0x153A, PID 999999999/0x3B9AC9FF
                 DeviceChangeType changeType = Ixtelin.Daltevia.Common.DeviceChangeType.Plugin;
                 DeviceChangeEventArgs pe = new DeviceChangeEventArgs(changeType, lastPid);
                 OnDeviceChange(null, pe);
@@ -596,7 +596,7 @@ namespace Ixtelin.Daltevia.UI
                         _logger.Debug("ProcessPlugin::Override::TRUE PID={0}-{1} forces plugout for PID={2}-{3}", pdev.PID, pdev.MenuName, p.PID, p.MenuName);
                         // Virtual devices carry the fixed handle 0x12345678 so that processUnplug,
                         // which ignores handle 0, still processes them.
-                        DeviceChangeEventArgs vpe = new DeviceChangeEventArgs(Ixtelin.Daltevia.Common.DeviceChangeType.Unplugin, new RzDevice((UInt32)p.VID, (UInt32)p.PID, 0x12345678));
+                        DeviceChangeEventArgs vpe = new DeviceChangeEventArgs(Ixtelin.Daltevia.Common.DeviceChangeType.Unplugin, new RzDevice(p.VID, p.PID, 0x12345678));
                         processUnplug(vpe);
                     }
                 }
@@ -621,7 +621,7 @@ namespace Ixtelin.Daltevia.UI
                 if ((p.IsInstalled) || (true == p.AutomaticInstall))
                 {
                     _logger.Debug("VirtualPlugins::PID={0}, name={1}, fldr={2}", p.PID, p.Name, p.HomeDirectory);
-                    DeviceChangeEventArgs pe = new DeviceChangeEventArgs(Ixtelin.Daltevia.Common.DeviceChangeType.Plugin, new RzDevice((UInt32)p.VID, (UInt32)p.PID, 0x12345678));
+                    DeviceChangeEventArgs pe = new DeviceChangeEventArgs(Ixtelin.Daltevia.Common.DeviceChangeType.Plugin, new RzDevice(p.VID, p.PID, 0x12345678));
                     OnDeviceChange(null, pe);
                 }
             }

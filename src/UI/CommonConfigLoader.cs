@@ -230,7 +230,7 @@ namespace Ixtelin.Daltevia.UI
             ToolStripMenuItem clickedMenuItem = sender as ToolStripMenuItem;
             if (clickedMenuItem != null)
             {
-                string profileName = clickedMenuItem.Text.ToString();
+                string profileName = clickedMenuItem.Text;
                 // The tag always holds the boxed uint set in GetDeviceProfiles, so this unboxing
                 // cast matches that type.
                 uint pid = (uint)clickedMenuItem.Tag;

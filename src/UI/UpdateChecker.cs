@@ -142,8 +142,6 @@ namespace Ixtelin.Daltevia.UI
         /// </summary>
         private void UpdateCheckTimerProc(Object state)
         {
-            UpdateChecker obj = (UpdateChecker)state;
-
             // Skipped while a pass runs so ticks do not stack up behind it.
             if (!isBusy)
             {
@@ -192,7 +190,7 @@ namespace Ixtelin.Daltevia.UI
                     if ((0 == updateCheckWorkQueue.Count) || (category == ((UpdateCheckWorkItem)updateCheckWorkQueue.Peek()).category))
                     {
                         UpdateCheckWorkItem wq = new UpdateCheckWorkItem(userData, category);
-                        updateCheckWorkQueue.Enqueue((object)wq);
+                        updateCheckWorkQueue.Enqueue(wq);
 
                         if (!isBusy)
                         {
@@ -294,7 +292,7 @@ namespace Ixtelin.Daltevia.UI
             Thread.CurrentThread.Name = String.Format("UpdateCheckerThread ({0})", Thread.CurrentThread.ManagedThreadId);
 
             UpdateCheckCompleteEventArgs args = new UpdateCheckCompleteEventArgs();
-            WorkerThread wt = (WorkerThread)UpdateCheckThread;
+            WorkerThread wt = UpdateCheckThread;
 
             // Each pass gathers into a list and posts an args object of its own, so the next pass
             // leaves the ones posted to the interface thread alone.
@@ -548,10 +546,8 @@ namespace Ixtelin.Daltevia.UI
                 // Virtual devices are registered only if installed or marked for automatic
                 // install; the installed version is reported only when both manifest name and
                 // version are present.
-                foreach (PluginDevice vDev in Singleton<CommonConfigLoader>.Instance.PluginInfo.VirtualDevices)
+                foreach (PluginDevice dev in Singleton<CommonConfigLoader>.Instance.PluginInfo.VirtualDevices)
                 {
-                    PluginDevice dev = vDev as PluginDevice;
-
                     if (dev.AutomaticInstall || dev.IsInstalled)
                     {
                         if (dev.IsInstalled && !string.IsNullOrEmpty(dev.ManifestName) && !string.IsNullOrEmpty(dev.InstallVersion))
