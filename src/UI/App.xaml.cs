@@ -172,7 +172,7 @@ namespace Ixtelin.Daltevia.UI
         /// </summary>
         private List<RzDevice> myDevices()
         {
-            List<RzDevice> devices = new List<RzDevice>();
+            List<RzDevice> devices;
             if (null != _deviceMgr)
             {
                 // A copy is taken so the caller can iterate while the manager changes its own
@@ -355,10 +355,8 @@ namespace Ixtelin.Daltevia.UI
             // uninstall the Wizard if it is still present
             try
             {
-                var RzWizardServiceRunning = false;
-                var RzWizardRunning = false;
-                RzWizardServiceRunning = RzUtils.CheckifRzWizardServiceRunning();
-                RzWizardRunning = RzUtils.CheckifRzWizardRunning();
+                var RzWizardServiceRunning = RzUtils.CheckifRzWizardServiceRunning();
+                var RzWizardRunning = RzUtils.CheckifRzWizardRunning();
                 if (true == RzWizardServiceRunning)
                 {
                     if (true == RzWizardRunning)
@@ -481,8 +479,7 @@ namespace Ixtelin.Daltevia.UI
         public void UpdateLanguage()
         {
             _logger.Debug("{0}", MethodBase.GetCurrentMethod().Name);
-            Thread thisThread = System.Threading.Thread.CurrentThread;
-            thisThread.CurrentUICulture = Ixtelin.Daltevia.Common.CLocalization.getInstance().getCulture();
+            System.Threading.Thread.CurrentThread.CurrentUICulture = Ixtelin.Daltevia.Common.CLocalization.getInstance().getCulture();
             refreshMessages();
 
             _menuShowConfig.Text = getMessage("OpenIxtelinSynapse");
@@ -874,8 +871,7 @@ namespace Ixtelin.Daltevia.UI
             }
             foreach (RzDevice device in plugged)
             {
-                RzDevice pid = device;
-                removeDevice("Logout", pid.VID, pid.PID);
+                removeDevice("Logout", device.VID, device.PID);
             }
         }
         /// <summary>
@@ -1275,7 +1271,7 @@ namespace Ixtelin.Daltevia.UI
             if (!isOfflineMode())
             {
                 List<RzDevice> deviceList = new List<RzDevice> { item.Tag as RzDevice };
-                Task task = System.Threading.Tasks.Task.Factory.StartNew(() => plugUnplug(deviceList, false));
+                System.Threading.Tasks.Task.Factory.StartNew(() => plugUnplug(deviceList, false));
             }
 
             removeDevice("Unplug ", pe.Device.VID, pe.Device.PID);
@@ -1533,7 +1529,7 @@ namespace Ixtelin.Daltevia.UI
             }
 
             List<RzDevice> myDevices = new List<RzDevice>(_deviceMgr.ActiveDevices);
-            Task task = System.Threading.Tasks.Task.Factory.StartNew(() => plugUnplug(myDevices, plugin));
+            System.Threading.Tasks.Task.Factory.StartNew(() => plugUnplug(myDevices, plugin));
         }
 
         // my premise is if there is an Internet connection 
@@ -1890,7 +1886,7 @@ namespace Ixtelin.Daltevia.UI
                     syncer.AutoDataSync = true;
                     syncer.DataSyncConflict += resolveDataSyncConflict;
 
-                    List<DataSyncItemResult> results = new List<DataSyncItemResult>();
+                    List<DataSyncItemResult> results;
                     syncer.CloudSync(new string[] { "Macros", "Devices", "Analytics", "Actions" }, out results);
                     Dialogs.HideLoadingDialog();
                 }

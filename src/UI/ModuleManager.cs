@@ -149,7 +149,7 @@ namespace Ixtelin.Daltevia.UI
             {
                 // we don't want to check return values here - if the load fails we move on to the next module 
                 // and log an error.
-                IxtelinModule lm = loadModule(mi);
+                loadModule(mi);
             }
         }
 

@@ -80,7 +80,7 @@ namespace Ixtelin.Daltevia.UI
             // otherwise FromCurrentSynchronizationContext throws.
             var uiScheduler = TaskScheduler.FromCurrentSynchronizationContext();
             // First task: run in the background
-            Task task = Task<RzUpdateList>.Factory.StartNew(() => CheckForUpdates())
+            Task<RzUpdateList>.Factory.StartNew(() => CheckForUpdates())
                 // Second task: run on the UI/Main thread after the first task is done; a check
                 // that failed completes with no pending updates
                 .ContinueWith(e =>
