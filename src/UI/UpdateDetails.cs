@@ -313,9 +313,9 @@ namespace Ixtelin.Daltevia.UI
             var status = Singleton<RzUpdate>.Instance.CheckForUpdates(ref pendingUpdates);
 
             _logger.Debug("CheckForUpdates CheckForUpdates status {0}", status);
-            // Any status other than UpdateCheck is treated as "no updates", so callers always get
+            // Any status other than Success is treated as "no updates", so callers always get
             // a list, never null.
-            if (status != UpdateCheckStatus.UpdateCheck)
+            if (status != UpdateCheckStatus.Success)
                 pendingUpdates.Clear();
 
             _logger.Debug("{0}: Pending Update Count: {1}", MethodBase.GetCurrentMethod().Name, pendingUpdates.Count);

@@ -27,7 +27,6 @@ namespace Ixtelin.UpdateClient
     public enum UpdateCheckStatus
     {
         Success = 0,
-        UpdateCheck = Success,
         CatalogueUnreadable
     }
 
