@@ -1207,7 +1207,7 @@ namespace Ixtelin.Daltevia.UI
         /// Runs when the end-of-scan marker arrives. The timer is armed relative to the last server
         /// check, with at least 1 minute. A standard launch uses 2 minutes; updater launches use
         /// the UpdateCheckTimer setting. Example: a check 30 s ago and 2 minutes gives about 1.5,
-        /// which rounds up to 1.
+        /// which is cut to 1.
         /// </summary>
         private void finishSetupPIDs()
         {
